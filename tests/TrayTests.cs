@@ -54,7 +54,7 @@ public sealed class TrayTests : IDisposable
     private static void Menu(params string[] keys)
     {
         Shell("xdotool", "mousemove", "12", "12", "click", "3");
-        Thread.Sleep(700);
+        Thread.Sleep(1000);
         Shell("xdotool", new[] { "key" }.Concat(keys).Concat(new[] { "Return" }).ToArray());
     }
 

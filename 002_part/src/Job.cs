@@ -42,13 +42,13 @@ internal static class Job
         var process = Process.Start(new ProcessStartInfo(file, "\"" + script + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = folder });
         IntPtr handle = OpenProcess(SetQuota | Terminate, false, process.Id);
         bool assigned = handle != IntPtr.Zero && AssignProcessToJobObject(job, handle);
-        var error = new Win32Exception();
+        int error = Marshal.GetLastWin32Error();
         if (handle != IntPtr.Zero) CloseHandle(handle);
         if (assigned) return process;
         // A process outside the job would outlive the tray, so it is not left running.
         try { process.Kill(); } catch (InvalidOperationException) { }
         process.Dispose();
-        throw error;
+        throw new Win32Exception(error);
     }
 
     public static void Close(IntPtr job) { CloseHandle(job); }

@@ -58,16 +58,13 @@ const server = https.createServer({ cert: fs.readFileSync(path.join(chat, 'certs
   req.on('data', chunk => body += chunk);
   req.on('end', () => {
     try {
-      if (url === '/api/launcher' || url === '/api/setup') {
-        if (req.headers['x-icy-ai-launcher'] !== process.env.ICY_AI_CONTROL_TOKEN) return send(403, { error: 'Forbidden.' });
-        if (url === '/api/setup' && req.method === 'POST') return apply(body, send);
-        if (req.method === 'GET') {
-          const state = { ready: true, setupPending: !config.model, busy }, install = nextUpdate();
-          if (install) state.install = install;
-          return send(200, state);
-        }
-        if (req.method === 'POST') return act(body, send);
-        return send(405, { error: 'Method not allowed.' });
+      if (url.startsWith('/api/') && req.headers['x-icy-ai-launcher'] !== process.env.ICY_AI_CONTROL_TOKEN) return send(403, { error: 'Forbidden.' });
+      if (url === '/api/setup' && req.method === 'POST') return apply(body, send);
+      if (url === '/api/launcher' && req.method === 'POST') return act(body, send);
+      if (url === '/api/launcher') {
+        const state = { ready: true, setupPending: !config.model, busy }, install = nextUpdate();
+        if (install) state.install = install;
+        return send(200, state);
       }
       if (url === '/') return html(page('ICY AI', config.model ? '<p>Model: ' + escape(config.model) + '</p>' : '<p>Setup is pending.</p>'));
       if (url === '/setup') return html(setupPage);
