@@ -69,9 +69,10 @@ public sealed class TrayTests : IDisposable
     private string WaitForLog(string text)
     {
         string path = Path.Combine(data, "chat", "server.log");
+        string log = "";
         for (int tries = 0; tries < 240; tries++, Thread.Sleep(250))
-            if (File.Exists(path) && File.ReadAllText(path).Contains(text)) return File.ReadAllText(path);
-        throw new Xunit.Sdk.XunitException("server.log never got \"" + text + "\":\n" + (File.Exists(path) ? File.ReadAllText(path) : "(none)"));
+            if ((log = File.Exists(path) ? File.ReadAllText(path) : "").Contains(text)) return log;
+        throw new Xunit.Sdk.XunitException("server.log never got \"" + text + "\":\n" + log);
     }
 
     [Fact]
