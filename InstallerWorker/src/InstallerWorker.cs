@@ -10,7 +10,7 @@ internal static class InstallerWorker {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 };
     private static string Full(string path) { return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar); }
     private static bool Linked(string path) { return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0; }
-    private static void Owned(string root, bool modified, bool remove, bool complete=false) {
+    private static void Owned(string root, bool allowModified, bool remove, bool complete=false) {
         root = Full(root);
         // A drive root such as "C:" is refused, so the whole volume can never be checked or
         // removed.
@@ -40,7 +40,7 @@ internal static class InstallerWorker {
                 ancestor=Path.GetDirectoryName(ancestor);
             }
             if(complete && !File.Exists(p)) throw new IOException("Staged file is missing: "+item.Key);
-            if(File.Exists(p)&&!modified){
+            if(File.Exists(p)&&!allowModified){
                 using(var hash=SHA256.Create())
                 using(var stream=File.OpenRead(p)){
                     string actual=BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
@@ -91,7 +91,7 @@ internal static class InstallerWorker {
             catch(Exception error){ if(attempt>=60||!Locked(error)) throw; Thread.Sleep(500); }
         }
     }
-    private static void Activate(string folder,string pending,bool modified){
+    private static void Activate(string folder,string pending,bool allowModified){
         folder=Full(folder); pending=Full(pending);
         // Staging must sit beside the target as "<folder>.pending", so the later directory moves
         // stay on one volume and never reach an arbitrary path.
@@ -104,13 +104,13 @@ internal static class InstallerWorker {
         // A live folder that is absent while ".previous" exists means an earlier run stopped
         // between the two moves, so the old install is put back first.
         if(Directory.Exists(previous)&&!Directory.Exists(folder)) Move(previous,folder);
-        Owned(folder,modified,false);
-        if(Directory.Exists(previous)) Owned(previous,modified,true);
+        Owned(folder,allowModified,false);
+        if(Directory.Exists(previous)) Owned(previous,allowModified,true);
         if(Directory.Exists(folder)) Move(folder,previous);
         // If the swap fails, the old install is moved back into place so the target path is not
         // left empty, and the error is still raised.
         try{ Move(pending,folder); } catch { if(Directory.Exists(previous)&&!Directory.Exists(folder)) Move(previous,folder); throw; }
-        if(Directory.Exists(previous)) Owned(previous,modified,true);
+        if(Directory.Exists(previous)) Owned(previous,allowModified,true);
     }
     private static void RemoveData(string root){
         root=Full(root);
@@ -138,7 +138,7 @@ internal static class InstallerWorker {
     private static int Main(string[] args){
         try{
             if(args.Length<2) throw new ArgumentException("Expected an action and path.");
-            bool modified=args.Contains("--allow-modified");
+            bool allowModified=args.Contains("--allow-modified");
             switch(args[0]){
                 case "flags":
                     try{
@@ -149,9 +149,9 @@ internal static class InstallerWorker {
                         if(data.TryGetValue("devMode",out value)&&value is bool&&(bool)value) Console.Write("--allow-modified");
                     } catch {}
                     break;
-                case "check": Owned(args[1],modified,false); break;
-                case "remove": Owned(args[1],modified,true); break;
-                case "activate": if(args.Length<3) throw new ArgumentException("Expected staging path."); Activate(args[1],args[2],modified); break;
+                case "check": Owned(args[1],allowModified,false); break;
+                case "remove": Owned(args[1],allowModified,true); break;
+                case "activate": if(args.Length<3) throw new ArgumentException("Expected staging path."); Activate(args[1],args[2],allowModified); break;
                 case "remove-data": RemoveData(args[1]); Console.WriteLine("Private data removed; model files and linked folders were preserved."); break;
                 default: throw new ArgumentException("Unknown installer action.");
             }
