@@ -76,7 +76,7 @@ private void Log(string message)
 private void ViewLog()
 {
     try{
-        if(ready&&!working){ var open=new ProcessStartInfo("https://127.0.0.1:"+port+"/server-log#setup="+control){UseShellExecute=true,WorkingDirectory=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}; Process.Start(open); }else Process.Start(new ProcessStartInfo("notepad.exe", Quote(Path.Combine(privateRoot,"server.log"))){WorkingDirectory=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)});
+        if(ready&&!working){ Process.Start(new ProcessStartInfo("https://127.0.0.1:"+port+"/server-log#setup="+control){UseShellExecute=true,WorkingDirectory=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}); }else Process.Start(new ProcessStartInfo("notepad.exe", Quote(Path.Combine(privateRoot,"server.log"))){WorkingDirectory=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)});
     }
     catch(Exception error){icon.ShowBalloonTip(4000,"ICY AI",error.Message,ToolTipIcon.Error);}
 }
