@@ -20,11 +20,11 @@ private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
  private readonly string root, data, privateRoot; private readonly NotifyIcon icon; private readonly ToolStripMenuItem status, open, setup, restart, startup;
  private readonly System.Windows.Forms.Timer timer; private readonly EventWaitHandle openSignal, quitSignal; private Process server, installer; private string control; private int port;
 private readonly string machineId = MachineIdentity.GetHash(); private bool ready, working, polling, openWhenReady, busy, restartNotice, needsSetup, updating; private readonly JavaScriptSerializer json = new JavaScriptSerializer(); private IntPtr job = IntPtr.Zero;
- public TrayContext(string dataRoot, string key, bool background){root=Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"..")); data=dataRoot; privateRoot=Path.Combine(data,"chat");
+ public TrayContext(string dataRoot, string appId, bool background){root=Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"..")); data=dataRoot; privateRoot=Path.Combine(data,"chat");
  // First-run data is prepared only when config.json is missing; an instance started in the
  // background does not open the browser once ready.
  if(!File.Exists(Path.Combine(privateRoot,"config.json")))InitializeData(); openWhenReady=!background;
- openSignal=new EventWaitHandle(false,EventResetMode.AutoReset,key+"_open"); quitSignal=new EventWaitHandle(false,EventResetMode.AutoReset,key+"_quit");
+ openSignal=new EventWaitHandle(false,EventResetMode.AutoReset,appId+"_open"); quitSignal=new EventWaitHandle(false,EventResetMode.AutoReset,appId+"_quit");
  status=new ToolStripMenuItem("Starting…"){Enabled=false}; open=new ToolStripMenuItem("Open ICY AI",null,(sender,e)=>Open("/")); setup=new ToolStripMenuItem("Server setup",null,(sender,e)=>Open("/setup"));
  restart=new ToolStripMenuItem("Restart server",null,async(sender,e)=>await Stop(true)); startup=new ToolStripMenuItem("Start with Windows"){CheckOnClick=true,Checked=StartupMatches()}; startup.Click+=ChangeStartup;
  var menu=new ContextMenuStrip(); menu.Items.AddRange(new ToolStripItem[]{status,new ToolStripSeparator(),open,setup,restart,new ToolStripMenuItem("View server log",null,(sender,e)=>ViewLog()),startup,new ToolStripSeparator(),new ToolStripMenuItem("Quit",null,async(sender,e)=>await Stop(false))});
